@@ -1,0 +1,5 @@
+namespace PocketCloudAgent {
+	class PocketCloudVersion {
+		public const string version = "2.7.15";
+	}
+}
