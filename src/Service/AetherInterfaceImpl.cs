@@ -258,7 +258,7 @@ namespace AetherServiceLib
 			if (!Directory.Exists(CachePath))
 				Directory.CreateDirectory(CachePath);
 
-			Utility.SetStringToRegistry(RegistryHive.LocalMachine, @"Software\Talnerel\PocketCloud\", "CachePath", CachePath);
+			Utility.SetStringToRegistry(Registry.LocalMachine, @"Software\Talnerel\PocketCloud\", "CachePath", CachePath);
 			return CachePath;
 		}
 		catch
