@@ -61,6 +61,7 @@ namespace AetherServiceLib
         private static List<IAetherCallbacks> callbackList = new List<IAetherCallbacks>();
         private static LoginState currentLoginState = LoginState.LOGIN_STATE_CONNECTING;
         private static bool isAutoLoginDisabled = false;
+        private static object logLock = new object();
 
         public class OAuthTokenInfo
         {
@@ -214,6 +215,16 @@ namespace AetherServiceLib
 
 	public static void LogMessage(string message)
 	{
+		try
+		{
+			if (Utility.GetDWORDFromRegistry(Registry.LocalMachine, @"Software\Talnerel\PocketCloud", "DebugEnable", 0) == 1)
+				lock (logLock)
+					File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PocketCloud", "PocketCloudService.log"),
+						DateTime.Now + " " + message + Environment.NewLine);
+		}
+		catch
+		{
+		}
 	}
 
 

@@ -4,9 +4,11 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Threading;
 using AetherHelperLib;
 using AetherServiceLib;
 using Microsoft.Win32;
+using PocketCloudCommonCode;
 using Xunit;
 
 namespace PocketCloudService.Tests
@@ -19,6 +21,7 @@ namespace PocketCloudService.Tests
 		public readonly string ConfigFile = Path.GetDirectoryName(typeof(AetherInterfaceImpl).Assembly.Location) + "\\PocketCloudConfig.txt";
 		public readonly TcpListener Device = new TcpListener(IPAddress.Loopback, 0);
 		public readonly ServiceHost Host;
+		public readonly AppCallbacks App;
 
 		public ServiceFixture()
 		{
@@ -34,6 +37,7 @@ namespace PocketCloudService.Tests
 			Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
 			Registry.LocalMachine.CreateSubKey(@"Software\Talnerel\PocketCloud\Installed").Close();
 			File.Delete(ConfigFile);
+			new AppConfiguration().WriteSettings("StartupType", "0");
 
 			Device.Start();
 			int port = ((IPEndPoint)Device.LocalEndpoint).Port;
@@ -42,22 +46,50 @@ namespace PocketCloudService.Tests
 				"device|phone-1|Phone|IOS|3.1.0|0|0",
 				"cloudbin|5000000|1250000" });
 			Host = Service.Start();
+			App = new AppCallbacks();
+		}
+
+		public AetherInterfaceImpl Impl
+		{
+			get { return (AetherInterfaceImpl)Host.SingletonInstance; }
+		}
+
+		public static void WaitUntil(Func<bool> condition)
+		{
+			for (int i = 0; i < 100 && !condition(); i++)
+				Thread.Sleep(100);
+			Assert.True(condition());
 		}
 
 		public void Dispose()
 		{
+			((ICommunicationObject)App.Service).Abort();
 			Host.Close();
 			Device.Stop();
 			File.Delete(ConfigFile);
-			Directory.Delete(Folder, true);
+			try
+			{
+				Directory.Delete(Folder, true);
+			}
+			catch (IOException)
+			{
+				// a scheduled-task stand-in that a login started may still be writing there
+			}
 		}
 	}
 
+	// The desktop app: one connection to the service, and the notifications that arrive on it.
 	[CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
 	public class AppCallbacks : IAetherCallbacks
 	{
 		public readonly BlockingCollection<ILoginStatus> Logins = new BlockingCollection<ILoginStatus>();
 		public readonly BlockingCollection<string> Presences = new BlockingCollection<string>();
+		public readonly IAetherInterface Service;
+
+		public AppCallbacks()
+		{
+			Service = new DuplexChannelFactory<IAetherInterface>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None), PocketCloudService.Service.Address).CreateChannel();
+		}
 
 		public void NotifyLogin(ILoginStatus status)
 		{
@@ -69,10 +101,14 @@ namespace PocketCloudService.Tests
 			Presences.Add(uniqueid + " " + devicename + " " + state + " " + version.Type + " " + version.Major + "." + version.Minor + "." + version.Build);
 		}
 
-		// Connects to the service as the desktop app does.
-		public IAetherInterface Connect()
+		// Signs in, and takes the notifications of that login.
+		public IAetherInterface LogIn()
 		{
-			return new DuplexChannelFactory<IAetherInterface>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None), Service.Address).CreateChannel();
+			Assert.Equal(ILoginStatus.LOGINERR_OK, Service.Login("user@example.com", "token-1", "refresh-1"));
+			Assert.Equal(ILoginStatus.LOGINERR_OK, Next(Logins));
+			Next(Presences);
+			Next(Presences);
+			return Service;
 		}
 
 		public T Next<T>(BlockingCollection<T> queue)
@@ -80,6 +116,15 @@ namespace PocketCloudService.Tests
 			T item;
 			Assert.True(queue.TryTake(out item, 10000), "no notification arrived");
 			return item;
+		}
+
+		public void Clear()
+		{
+			ILoginStatus status;
+			string presence;
+			while (Logins.TryTake(out status) || Presences.TryTake(out presence))
+			{
+			}
 		}
 	}
 
