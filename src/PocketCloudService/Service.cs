@@ -8,7 +8,7 @@ namespace PocketCloudService
 {
 	class Service : ServiceBase
 	{
-		public const string Address = "net.tcp://localhost:8791/PocketCloudService";
+		public const string Address = "net.tcp://127.0.0.1:8791/PocketCloudService";
 
 		private ServiceHost host;
 
@@ -38,7 +38,7 @@ namespace PocketCloudService
 			AetherInterfaceImpl.InitService();
 
 			ServiceHost host = new ServiceHost(service);
-			host.AddServiceEndpoint(typeof(IAetherInterface), new NetTcpBinding(SecurityMode.None), Address);
+			host.AddServiceEndpoint(typeof(IAetherInterface), new NetTcpBinding(SecurityMode.Transport), Address);
 			if (host.Description.Behaviors.Find<AetherInterfaceImpl>() == null)
 				host.Description.Behaviors.Add(service);
 			host.Open();

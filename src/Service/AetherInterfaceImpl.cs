@@ -157,8 +157,8 @@ namespace AetherServiceLib
                 {
                     lock (deviceinfo_list.SyncRoot)
                     {
-                        deviceinfo_list.Add(data.GetUniqueId(), new DeviceInfo(data.GetUniqueId(), data.GetDeviceName(), devicestate, version,
-                            os_version, data.GetRdpEnabled(), data.GetVncEnabled()));
+                        deviceinfo_list[data.GetUniqueId()] = new DeviceInfo(data.GetUniqueId(), data.GetDeviceName(), devicestate, version,
+                            os_version, data.GetRdpEnabled(), data.GetVncEnabled());
                     }
                 }
                 else
@@ -1001,6 +1001,11 @@ namespace AetherServiceLib
 
             try
             {
+                string folder = Path.GetFullPath(CreateCachePath()) + Path.DirectorySeparatorChar;
+                filepath = Path.GetFullPath(Path.Combine(folder, filepath));
+                if (!filepath.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                    return;
+
                 System.IO.TextWriter tw = new System.IO.StreamWriter(filepath);
 
                 tw.Write(data);

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
@@ -99,6 +101,12 @@ namespace PocketCloudService.Tests
 			Assert.StartsWith("phone-1 ", app.Next(app.Presences));
 			string more;
 			Assert.False(app.Presences.TryTake(out more, 1000));
+
+			fixture.Impl.PresenceNotifyCallback(new PresenceNotificationData("phone-1", "Phone", PresenceState.PRESENCE_STATE_ONLINE,
+				new AetherVersionInterface(ApplicationType.MOBILE_OS_IOS, 3, 2, 0), 0, 0));
+			app.Next(app.Presences);
+			service.RefreshPresence();
+			Assert.Equal("phone-1 Phone PRESENCE_STATE_ONLINE MOBILE_OS_IOS 3.2.0", app.Next(app.Presences));
 		}
 
 		[Fact]
@@ -223,13 +231,21 @@ namespace PocketCloudService.Tests
 		}
 
 		[Fact]
-		public void SaveToFileWritesTheData()
+		public void SaveToFileWritesTheDataInTheCacheFolderOnly()
 		{
-			string file = Path.Combine(fixture.Folder, "saved.txt");
+			string file = Path.Combine(AetherInterfaceImpl.CreateCachePath(), "PocketCloudTests-saved.txt");
+			string outside = Path.Combine(fixture.Folder, "saved.txt");
 
 			app.Service.SaveToFile(file, "computers");
+			app.Service.SaveToFile(outside, "computers");
 
 			Assert.Equal("computers", File.ReadAllText(file));
+			File.Delete(file);
+			Assert.False(File.Exists(outside));
+			foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+				foreach (UnicastIPAddressInformation address in nic.GetIPProperties().UnicastAddresses)
+					if (address.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address.Address))
+						Assert.Throws<SocketException>(() => new TcpClient().Connect(address.Address, 8791));
 		}
 
 		[Fact]

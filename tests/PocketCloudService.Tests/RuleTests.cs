@@ -56,9 +56,13 @@ namespace PocketCloudService.Tests
 		}
 
 		[Fact]
-		public void RegistryHelpersOnAMissingKey()
+		public void RegistryHelpersDeleteAValueAndFallBackOnAMissingKey()
 		{
 			const string missing = @"Software\Talnerel\Missing";
+
+			Utility.SetDWORDToRegistry(Registry.LocalMachine, @"Software\Talnerel\PocketCloud", "Deleted", 1);
+			Utility.DeleteRegistryValue(Registry.LocalMachine, @"Software\Talnerel\PocketCloud", "Deleted");
+			Assert.Equal(5, Utility.GetDWORDFromRegistry(Registry.LocalMachine, @"Software\Talnerel\PocketCloud", "Deleted", 5));
 
 			Assert.Equal(5, Utility.GetDWORDFromRegistry(Registry.LocalMachine, missing, "Value", 5));
 			Assert.Equal("none", Utility.GetStringFromRegistry(Registry.LocalMachine, missing, "Value", "none"));

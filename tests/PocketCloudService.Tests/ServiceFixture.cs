@@ -88,7 +88,7 @@ namespace PocketCloudService.Tests
 
 		public AppCallbacks()
 		{
-			Service = new DuplexChannelFactory<IAetherInterface>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None), PocketCloudService.Service.Address).CreateChannel();
+			Service = new DuplexChannelFactory<IAetherInterface>(new InstanceContext(this), new NetTcpBinding(SecurityMode.Transport), PocketCloudService.Service.Address).CreateChannel();
 		}
 
 		public void NotifyLogin(ILoginStatus status)
