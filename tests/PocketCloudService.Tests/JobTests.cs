@@ -245,7 +245,7 @@ namespace PocketCloudService.Tests
 			foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
 				foreach (UnicastIPAddressInformation address in nic.GetIPProperties().UnicastAddresses)
 					if (address.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address.Address))
-						Assert.Throws<SocketException>(() => new TcpClient().Connect(address.Address, 8791));
+						Assert.Throws<SocketException>(() => new TcpClient().Connect(address.Address, new Uri(Service.Address).Port));
 		}
 
 		[Fact]
