@@ -151,7 +151,7 @@ namespace AetherHelperLib
 
 	public class AetherHelper
 	{
-		public delegate void CallbackInterface(out IAetherCallbacks list);
+		public delegate void CallbackInterface(out IAetherCallbacks callback);
 
 		private CallbackInterface callbackInterface;
 

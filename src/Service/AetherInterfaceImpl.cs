@@ -70,7 +70,7 @@ namespace AetherServiceLib
             public string token_type;
         }
 
-        public static bool SetAutoLoginState
+        public static bool IsAutoLoginDisabled
         {
             set { isAutoLoginDisabled = value; }
             get { return isAutoLoginDisabled; }
@@ -85,7 +85,7 @@ namespace AetherServiceLib
 			{
                             callbackList.ForEach(delegate(IAetherCallbacks callback)
                             {
-                                SetAutoLoginState = false;
+                                IsAutoLoginDisabled = false;
                                 callback.NotifyLogin(status);
                             });
 			}catch (Exception) { /* Application died, no need to invoke the event anymore */ }
@@ -194,10 +194,10 @@ namespace AetherServiceLib
  	{
 	}
 
-        public void AetherCallback(out IAetherCallbacks list)
+        public void AetherCallback(out IAetherCallbacks callback)
         {
             Debug.Assert(callbackList.Count == 1, "More than one instance");
-            list = callbackList[0];
+            callback = callbackList[0];
         }
 
 
@@ -313,7 +313,7 @@ namespace AetherServiceLib
             
             if (startuptype == 0)
             {
-                SetAutoLoginState = true;
+                IsAutoLoginDisabled = true;
                 return;
             }
              
@@ -396,8 +396,8 @@ namespace AetherServiceLib
                 HttpWebResponse webResponse = (HttpWebResponse)httpRequest.GetResponse();
                 Stream response = webResponse.GetResponseStream();
 
-                StreamReader streadreader = new StreamReader(response);
-                String output = streadreader.ReadToEnd();
+                StreamReader streamReader = new StreamReader(response);
+                String output = streamReader.ReadToEnd();
 
                 object infoObj = new OAuthTokenInfo();
                 AppConfiguration.GetObjectFromJson(output, ref infoObj);
@@ -743,7 +743,7 @@ namespace AetherServiceLib
             }
             else
             {
-                if(SetAutoLoginState)
+                if(IsAutoLoginDisabled)
                     return ILoginState.LOGIN_STATE_OFFLINE;
                 if(string.IsNullOrEmpty( appconfig.ReadSettings("Username")))
                     return ILoginState.LOGIN_STATE_OFFLINE;
