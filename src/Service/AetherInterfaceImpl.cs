@@ -23,6 +23,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
+using PocketCloudAgent;
 using PocketCloudCommonCode;
 using PocketCloudService;
 
@@ -302,7 +303,7 @@ namespace AetherServiceLib
                	   based on the current registry settings */
             	controller.UpdateDebugState();
 	   	
-		LogMessage("PocketCloud Service Initializing - v2.7.15");
+		LogMessage("PocketCloud Service Initializing - v" + PocketCloudVersion.version);
 
             DisableSleepIfConfigured();
 
