@@ -101,9 +101,7 @@ namespace AetherServiceLib
 
                     if (wpcPowerRequest != IntPtr.Zero)
                     {
-                        bool b = PowerSetRequest(wpcPowerRequest, PowerRequestType.PowerRequestSystemRequired);
-
-                        if (b)
+                        if (PowerSetRequest(wpcPowerRequest, PowerRequestType.PowerRequestSystemRequired))
                         {
                             return 0;
                         }

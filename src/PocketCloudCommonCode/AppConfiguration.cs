@@ -60,8 +60,7 @@ namespace PocketCloudCommonCode
 				string s = GetValueFromConfigFile(key);
 				if(!string.IsNullOrEmpty(s))
 				{
-					int n = int.Parse(s);
-					return n;
+					return int.Parse(s);
 				}
 
 			}

@@ -348,7 +348,7 @@ namespace AetherServiceLib
                     }
                 }
                 else
-                    AetherInterfaceImpl.LogMessage("DisableSleepIfConfigured: Power is not connected");
+                    LogMessage("DisableSleepIfConfigured: Power is not connected");
             }
             catch
             {
@@ -369,12 +369,9 @@ namespace AetherServiceLib
 
         public static OAuthTokenInfo GetOAuthToken(string refreshcode)
         {
-            StringBuilder urlBuilder = new StringBuilder();
-            urlBuilder.Append("https://accounts.google.com/o/oauth2/token");
-
             String postOutputString = "refresh_token=" + refreshcode + "&client_id=YOUR_CLIENT_ID.apps.googleusercontent.com&client_secret=YOUR_CLIENT_SECRET&grant_type=refresh_token";
 
-            HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(urlBuilder.ToString());
+            HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create("https://accounts.google.com/o/oauth2/token");
             httpRequest.Method = "POST";
             httpRequest.ContentType = "application/x-www-form-urlencoded";
 
@@ -402,9 +399,7 @@ namespace AetherServiceLib
 
                 object infoObj = new OAuthTokenInfo();
                 AppConfiguration.GetObjectFromJson(output, ref infoObj);
-                OAuthTokenInfo info = (OAuthTokenInfo)infoObj;
-
-                return info;
+                return (OAuthTokenInfo)infoObj;
             }
             catch
             {
@@ -664,7 +659,7 @@ namespace AetherServiceLib
 	public bool Logout()
 	{
 		UpdateCallback();
-        Task task1 = Task.Factory.StartNew(() => 
+        Task.Factory.StartNew(() => 
         {
             controller.Logout();
             deviceinfo_list.Clear();
@@ -793,7 +788,7 @@ namespace AetherServiceLib
 
 	private static void StartRegisterUserTask()
 	{
-		Task task1 = Task.Factory.StartNew(() => 
+		Task.Factory.StartNew(() => 
 		{
 			RegisterUserWithXacto();
 		});
@@ -1039,33 +1034,27 @@ namespace AetherServiceLib
 	
  	public void SendNotification()
  	{
-		bool lookheld = false;
-		try {
-					Monitor.Enter(deviceinfo_list.SyncRoot, ref lookheld);
-		
-        foreach (DictionaryEntry obj in deviceinfo_list)
-        {
-            try
-            {
-                DeviceInfo device = (DeviceInfo)obj.Value;
-                callbackList.ForEach(delegate(IAetherCallbacks callback)
-                {
-                    callback.NotifyPresence(device.deviceid,
-                        device.devicename,
-                        device.devicestate,
-                        device.deviceversion,
-                        device.osversion,
-                        device.rdpenabled,
-                        device.vncenabled);
-                });
-            }
-            catch (Exception) { /* Application died, no need to invoke the event anymore */ }
-        }
-			} finally {
-				if ( lookheld) {
-					Monitor.Exit(deviceinfo_list.SyncRoot);
-				}
-			}
+		lock (deviceinfo_list.SyncRoot)
+		{
+		        foreach (DictionaryEntry obj in deviceinfo_list)
+		        {
+		            try
+		            {
+		                DeviceInfo device = (DeviceInfo)obj.Value;
+		                callbackList.ForEach(delegate(IAetherCallbacks callback)
+		                {
+		                    callback.NotifyPresence(device.deviceid,
+		                        device.devicename,
+		                        device.devicestate,
+		                        device.deviceversion,
+		                        device.osversion,
+		                        device.rdpenabled,
+		                        device.vncenabled);
+		                });
+		            }
+		            catch (Exception) { /* Application died, no need to invoke the event anymore */ }
+		        }
+		}
  	}
  	
 
@@ -1108,8 +1097,7 @@ namespace AetherServiceLib
  		try
  		{
  			RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Talnerel\PocketCloud Windows Companion\RemoteAccess", false);
-			int port = (int)key.GetValue("RfbPort", 28790);
- 			return port;
+			return (int)key.GetValue("RfbPort", 28790);
  		}
 		catch
 		{
@@ -1145,7 +1133,7 @@ namespace AetherServiceLib
 	{
 		SetFirstTimeConfiguredRegistry();
 
-		Task t = Task.Factory.StartNew(() =>
+		Task.Factory.StartNew(() =>
 				 {
 					 InitFirstTimeTasks();
 				 });	
